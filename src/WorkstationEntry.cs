@@ -187,6 +187,7 @@ namespace TradeManager
 
         public void Dispose()
         {
+            disconnect();
             connectTimer.Dispose();
         }
         public bool Connected

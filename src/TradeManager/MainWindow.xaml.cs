@@ -9,6 +9,7 @@ using System.Windows.Documents;
 using System.Windows.Input;
 using System.Windows.Media;
 using System.Windows.Interop;
+using System.IO;
 
 using Newtonsoft.Json;
 
@@ -176,6 +177,7 @@ namespace TradeManager
                     //ASSIGN PROTECTED STOP ORDER PARAMETERS
                     childOrder.OrderType = order.OrderType;
                     childOrder.Action = order.Action;
+                    childOrder.TotalQuantity = TotalQuantity;
                     childOrder.AuxPrice = order.AuxPrice;
 
                     break;
@@ -556,9 +558,19 @@ namespace TradeManager
         int cngMasterOrderId;
         IBApi.Order cngOrder;
         IBApi.Contract cngContract;
+        string SettingsFile = Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "settings.json");
         public MainWindow()
         {
+            if (File.Exists(SettingsFile))
+                AppSettings = JsonConvert.DeserializeObject<AppSettings>(File.ReadAllText(SettingsFile));
+            Allocations = AppSettings.Allocations;
             InitializeComponent();
+            foreach (WorkStationInfo info in AppSettings.workStationInfos)
+            {
+                AddWorkstationList(new WorkstationEntry(info));
+            }
+            TbPinned.IsChecked = AppSettings.AlwaysOnTop;
+            TbQuestion.IsChecked = AppSettings.QuestionAsk;
         }
         private void addButton_Click(object sender, RoutedEventArgs e)
         {
@@ -619,6 +631,8 @@ namespace TradeManager
         private void MainWindow1_Closing(object sender, CancelEventArgs e)
         {
             notClosing = false;
+            AppSettings.workStationInfos = WorkEntrys.Select(we => we.workStationInfo).ToList();
+            File.WriteAllText(SettingsFile, JsonConvert.SerializeObject(AppSettings));
         }
 
         private void masterButton_Click(object sender, RoutedEventArgs e)
