@@ -389,10 +389,10 @@ namespace TradeManager
                     //Adding order by TM API Order reference as CHILD and Save PermId as PARENT if event goes from TWS
                     try
                     {
-                        var parsedOrderId = order.OrderRef.Split(new[] { ':' });
-                        if (parsedOrderId[0] == "TM")
+                        var parsedOrderRef = order.OrderRef.Split(new[] { ':' });
+                        if (parsedOrderRef[0] == "TM")
                         {
-                            var masterOrderId = Convert.ToInt32(parsedOrderId[1]);
+                            var masterOrderId = Convert.ToInt32(parsedOrderRef[1]);
                             lock (TraceLock)
                             {
                                 if (!TrackingOrders.ContainsKey(masterOrderId))
@@ -404,7 +404,7 @@ namespace TradeManager
                                     TrackingOrders[masterOrderId].Add(order.OrderId, new TraceOrder() { we = ws });
                                 }
                                 TrackingOrders[masterOrderId][order.OrderId].state = POrderState.Submitted;
-                                TrackingOrders[masterOrderId][order.OrderId].QtyMult = Convert.ToInt16(parsedOrderId[2]);
+                                TrackingOrders[masterOrderId][order.OrderId].QtyMult = Convert.ToInt16(parsedOrderRef[2]);
                                 TrackingOrders[masterOrderId][order.OrderId].permId = order.PermId;
                                 TrackingOrders[masterOrderId][order.OrderId].AccountName = order.Account;
                                 TrackingOrders[masterOrderId][order.OrderId].we = ws;
@@ -474,7 +474,7 @@ namespace TradeManager
                                             lock (TraceLock)
                                             {
                                                 var childOrder = CloneOrder(order,
-                                                    TotalQuantity * (ad.amount),
+                                                    TotalQuantity * ad.amount,
                                                     ad.accountName, "TM:" + OrderPreRef + ":" + ad.amount);
                                                 // Размещаем новый ордер
                                                 PlaceNewOrder(wse, contract, childOrder, ad.amount, order.PermId);
@@ -511,7 +511,7 @@ namespace TradeManager
 
                                 LogMsg("PLACE " + cngOrder.Account + " Qty " + cngOrder.TotalQuantity);
                                 var childOrder = CloneOrder(cngOrder,
-                                                tOrder.QtyMult * (cngOrder.TotalQuantity),
+                                                tOrder.QtyMult * cngOrder.TotalQuantity,
                                                 tOrder.AccountName, "TM:" + cngMasterOrderId + ":" + tOrder.QtyMult);
 
                                 PlaceNewOrder(ws, cngContract, childOrder, tOrder.QtyMult, cngMasterOrderId);

@@ -110,9 +110,9 @@ namespace TradeManager
 
         public object Clone()
         {
-            var newAllocations = new AllocationInfo { AllocationName = "Копия " + AllocationName };
-            newAllocations.MasterAccName = MasterAccName;
-            newAllocations.MasterWSName = MasterWSName;
+            var newAllocation = new AllocationInfo { AllocationName = "Копия " + AllocationName };
+            newAllocation.MasterAccName = MasterAccName;
+            newAllocation.MasterWSName = MasterWSName;
             foreach (WSAllocationInfo wsa in Allocations)
             {
                 var newwsa = new WSAllocationInfo() { WSName = wsa.WSName };
@@ -121,9 +121,9 @@ namespace TradeManager
                     var newad = new AllocationDetail() { accountName = ad.accountName, amount = ad.amount, mastercontract = ad.mastercontract };
                     newwsa.Details.Add(newad);
                 }
-                newAllocations.Allocations.Add(newwsa);
+                newAllocation.Allocations.Add(newwsa);
             }
-            return newAllocations;
+            return newAllocation;
         }
 
     }

@@ -80,17 +80,17 @@ namespace TradeManager
 
         private void TextBlock_MouseDown(object sender, MouseButtonEventArgs e)
         {
-            var txt = (sender as TextBlock).Parent as Grid;
-            (txt.Children[1] as TextBox).Visibility = System.Windows.Visibility.Visible;
+            var grid = (sender as TextBlock).Parent as Grid;
+            (grid.Children[1] as TextBox).Visibility = System.Windows.Visibility.Visible;
             (sender as TextBlock).Visibility = System.Windows.Visibility.Hidden;
-            Dispatcher.BeginInvoke((Action)(() => {System.Windows.Input.Keyboard.Focus(txt.Children[1] as TextBox); }), DispatcherPriority.Render);
+            Dispatcher.BeginInvoke((Action)(() => {System.Windows.Input.Keyboard.Focus(grid.Children[1] as TextBox); }), DispatcherPriority.Render);
         }
 
         private void TextBox_LostFocus(object sender, RoutedEventArgs e)
         {
-            var txt = (sender as TextBox).Parent as Grid;
-            (txt.Children[0] as TextBlock).Text = (sender as TextBox).Text;
-            (txt.Children[0] as TextBlock).Visibility = System.Windows.Visibility.Visible;
+            var grid = (sender as TextBox).Parent as Grid;
+            (grid.Children[0] as TextBlock).Text = (sender as TextBox).Text;
+            (grid.Children[0] as TextBlock).Visibility = System.Windows.Visibility.Visible;
             (sender as TextBox).Visibility = System.Windows.Visibility.Hidden;
         }
 
